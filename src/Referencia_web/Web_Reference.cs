@@ -1,0 +1,491 @@
+namespace TimbradoDisponible.com.calreto.www {
+    using System.Diagnostics;
+    using System.Web.Services;
+    using System.Web.Services.Protocols;
+    using System.ComponentModel;
+    using System;
+    
+    
+    [System.CodeDom.Compiler.GeneratedCodeAttribute("System.Web.Services", "2.0.50727.6387")]
+    [System.Diagnostics.DebuggerStepThroughAttribute()]
+    [System.ComponentModel.DesignerCategoryAttribute("code")]
+    [System.Web.Services.WebServiceBindingAttribute(Name="FI_TFDSoap", Namespace="https://www.calreto.com/WS-FI")]
+    public class FI_TFD : System.Web.Services.Protocols.SoapHttpClientProtocol {
+        
+        private System.Threading.SendOrPostCallback TimbrarCFDIPruebaOperationCompleted;
+        
+        private System.Threading.SendOrPostCallback TimbrarCFDOperationCompleted;
+        
+        private System.Threading.SendOrPostCallback CancelarCFDIOperationCompleted;
+        
+        private System.Threading.SendOrPostCallback ConfirmarRecepcionOperationCompleted;
+        
+        private System.Threading.SendOrPostCallback ObtenerXMLOperationCompleted;
+        
+        private System.Threading.SendOrPostCallback ObtenerAcuseEnvioOperationCompleted;
+        
+        private System.Threading.SendOrPostCallback ObtenerAcuseCancelacionOperationCompleted;
+        
+        private System.Threading.SendOrPostCallback CambiarPasswordOperationCompleted;
+        
+        private System.Threading.SendOrPostCallback ConsultarComplementoTimbreOperationCompleted;
+        
+        private System.Threading.SendOrPostCallback ConsultarTimbrePorReferenciaOperationCompleted;
+        
+        private System.Threading.SendOrPostCallback ConsultarEstadoComprobanteOperationCompleted;
+        
+        private System.Threading.SendOrPostCallback ConsultarCreditosOperationCompleted;
+        
+        private bool useDefaultCredentialsSetExplicitly;
+        
+        public FI_TFD() {
+            this.Url = global::TimbradoDisponible.Properties.Settings.Default.TimbradoDisponible_com_calreto_www_FI_TFD;
+            if ((this.IsLocalFileSystemWebService(this.Url) == true)) {
+                this.UseDefaultCredentials = true;
+                this.useDefaultCredentialsSetExplicitly = false;
+            }
+            else {
+                this.useDefaultCredentialsSetExplicitly = true;
+            }
+        }
+        
+        public new string Url {
+            get {
+                return base.Url;
+            }
+            set {
+                if ((((this.IsLocalFileSystemWebService(base.Url) == true) 
+                            && (this.useDefaultCredentialsSetExplicitly == false)) 
+                            && (this.IsLocalFileSystemWebService(value) == false))) {
+                    base.UseDefaultCredentials = false;
+                }
+                base.Url = value;
+            }
+        }
+        
+        public new bool UseDefaultCredentials {
+            get {
+                return base.UseDefaultCredentials;
+            }
+            set {
+                base.UseDefaultCredentials = value;
+                this.useDefaultCredentialsSetExplicitly = true;
+            }
+        }
+        
+        public event TimbrarCFDIPruebaCompletedEventHandler TimbrarCFDIPruebaCompleted;
+        
+        public event TimbrarCFDCompletedEventHandler TimbrarCFDCompleted;
+        
+        public event CancelarCFDICompletedEventHandler CancelarCFDICompleted;
+        
+        public event ConfirmarRecepcionCompletedEventHandler ConfirmarRecepcionCompleted;
+        
+        public event ObtenerXMLCompletedEventHandler ObtenerXMLCompleted;
+        
+        public event ObtenerAcuseEnvioCompletedEventHandler ObtenerAcuseEnvioCompleted;
+        
+        public event ObtenerAcuseCancelacionCompletedEventHandler ObtenerAcuseCancelacionCompleted;
+        
+        public event CambiarPasswordCompletedEventHandler CambiarPasswordCompleted;
+        
+        public event ConsultarComplementoTimbreCompletedEventHandler ConsultarComplementoTimbreCompleted;
+        
+        public event ConsultarTimbrePorReferenciaCompletedEventHandler ConsultarTimbrePorReferenciaCompleted;
+        
+        public event ConsultarEstadoComprobanteCompletedEventHandler ConsultarEstadoComprobanteCompleted;
+        
+        public event ConsultarCreditosCompletedEventHandler ConsultarCreditosCompleted;
+        
+        [System.Web.Services.Protocols.SoapDocumentMethodAttribute("https://www.calreto.com/WS-FI/TimbrarCFDIPrueba", RequestNamespace="https://www.calreto.com/WS-FI", ResponseNamespace="https://www.calreto.com/WS-FI", Use=System.Web.Services.Description.SoapBindingUse.Literal, ParameterStyle=System.Web.Services.Protocols.SoapParameterStyle.Wrapped)]
+        public string[] TimbrarCFDIPrueba(string usuario, string password, string cadenaXML) {
+            object[] results = this.Invoke("TimbrarCFDIPrueba", new object[] {
+                        usuario,
+                        password,
+                        cadenaXML});
+            return ((string[])(results[0]));
+        }
+        
+        public void TimbrarCFDIPruebaAsync(string usuario, string password, string cadenaXML) {
+            this.TimbrarCFDIPruebaAsync(usuario, password, cadenaXML, null);
+        }
+        
+        public void TimbrarCFDIPruebaAsync(string usuario, string password, string cadenaXML, object userState) {
+            if ((this.TimbrarCFDIPruebaOperationCompleted == null)) {
+                this.TimbrarCFDIPruebaOperationCompleted = new System.Threading.SendOrPostCallback(this.OnTimbrarCFDIPruebaOperationCompleted);
+            }
+            this.InvokeAsync("TimbrarCFDIPrueba", new object[] {
+                        usuario,
+                        password,
+                        cadenaXML}, this.TimbrarCFDIPruebaOperationCompleted, userState);
+        }
+        
+        private void OnTimbrarCFDIPruebaOperationCompleted(object arg) {
+            if ((this.TimbrarCFDIPruebaCompleted != null)) {
+                System.Web.Services.Protocols.InvokeCompletedEventArgs invokeArgs = ((System.Web.Services.Protocols.InvokeCompletedEventArgs)(arg));
+                this.TimbrarCFDIPruebaCompleted(this, new TimbrarCFDIPruebaCompletedEventArgs(invokeArgs.Results, invokeArgs.Error, invokeArgs.Cancelled, invokeArgs.UserState));
+            }
+        }
+        
+        [System.Web.Services.Protocols.SoapDocumentMethodAttribute("https://www.calreto.com/WS-FI/TimbrarCFD", RequestNamespace="https://www.calreto.com/WS-FI", ResponseNamespace="https://www.calreto.com/WS-FI", Use=System.Web.Services.Description.SoapBindingUse.Literal, ParameterStyle=System.Web.Services.Protocols.SoapParameterStyle.Wrapped)]
+        public string[] TimbrarCFD(string usuario, string password, string cadenaXML, string referencia) {
+            object[] results = this.Invoke("TimbrarCFD", new object[] {
+                        usuario,
+                        password,
+                        cadenaXML,
+                        referencia});
+            return ((string[])(results[0]));
+        }
+        
+        public void TimbrarCFDAsync(string usuario, string password, string cadenaXML, string referencia) {
+            this.TimbrarCFDAsync(usuario, password, cadenaXML, referencia, null);
+        }
+        
+        public void TimbrarCFDAsync(string usuario, string password, string cadenaXML, string referencia, object userState) {
+            if ((this.TimbrarCFDOperationCompleted == null)) {
+                this.TimbrarCFDOperationCompleted = new System.Threading.SendOrPostCallback(this.OnTimbrarCFDOperationCompleted);
+            }
+            this.InvokeAsync("TimbrarCFD", new object[] {
+                        usuario,
+                        password,
+                        cadenaXML,
+                        referencia}, this.TimbrarCFDOperationCompleted, userState);
+        }
+        
+        private void OnTimbrarCFDOperationCompleted(object arg) {
+            if ((this.TimbrarCFDCompleted != null)) {
+                System.Web.Services.Protocols.InvokeCompletedEventArgs invokeArgs = ((System.Web.Services.Protocols.InvokeCompletedEventArgs)(arg));
+                this.TimbrarCFDCompleted(this, new TimbrarCFDCompletedEventArgs(invokeArgs.Results, invokeArgs.Error, invokeArgs.Cancelled, invokeArgs.UserState));
+            }
+        }
+        
+        [System.Web.Services.Protocols.SoapDocumentMethodAttribute("https://www.calreto.com/WS-FI/CancelarCFDI", RequestNamespace="https://www.calreto.com/WS-FI", ResponseNamespace="https://www.calreto.com/WS-FI", Use=System.Web.Services.Description.SoapBindingUse.Literal, ParameterStyle=System.Web.Services.Protocols.SoapParameterStyle.Wrapped)]
+        public string[] CancelarCFDI(string usuario, string password, string RFCEmisor, string[] listaCFDI, string certificadoPKCS12_Base64, string passwordPKCS12) {
+            object[] results = this.Invoke("CancelarCFDI", new object[] {
+                        usuario,
+                        password,
+                        RFCEmisor,
+                        listaCFDI,
+                        certificadoPKCS12_Base64,
+                        passwordPKCS12});
+            return ((string[])(results[0]));
+        }
+        
+        public void CancelarCFDIAsync(string usuario, string password, string RFCEmisor, string[] listaCFDI, string certificadoPKCS12_Base64, string passwordPKCS12) {
+            this.CancelarCFDIAsync(usuario, password, RFCEmisor, listaCFDI, certificadoPKCS12_Base64, passwordPKCS12, null);
+        }
+        
+        public void CancelarCFDIAsync(string usuario, string password, string RFCEmisor, string[] listaCFDI, string certificadoPKCS12_Base64, string passwordPKCS12, object userState) {
+            if ((this.CancelarCFDIOperationCompleted == null)) {
+                this.CancelarCFDIOperationCompleted = new System.Threading.SendOrPostCallback(this.OnCancelarCFDIOperationCompleted);
+            }
+            this.InvokeAsync("CancelarCFDI", new object[] {
+                        usuario,
+                        password,
+                        RFCEmisor,
+                        listaCFDI,
+                        certificadoPKCS12_Base64,
+                        passwordPKCS12}, this.CancelarCFDIOperationCompleted, userState);
+        }
+        
+        private void OnCancelarCFDIOperationCompleted(object arg) {
+            if ((this.CancelarCFDICompleted != null)) {
+                System.Web.Services.Protocols.InvokeCompletedEventArgs invokeArgs = ((System.Web.Services.Protocols.InvokeCompletedEventArgs)(arg));
+                this.CancelarCFDICompleted(this, new CancelarCFDICompletedEventArgs(invokeArgs.Results, invokeArgs.Error, invokeArgs.Cancelled, invokeArgs.UserState));
+            }
+        }
+        
+        [System.Web.Services.Protocols.SoapDocumentMethodAttribute("https://www.calreto.com/WS-FI/ConfirmarRecepcion", RequestNamespace="https://www.calreto.com/WS-FI", ResponseNamespace="https://www.calreto.com/WS-FI", Use=System.Web.Services.Description.SoapBindingUse.Literal, ParameterStyle=System.Web.Services.Protocols.SoapParameterStyle.Wrapped)]
+        public string[] ConfirmarRecepcion(string Usuario, string Password, string UUID) {
+            object[] results = this.Invoke("ConfirmarRecepcion", new object[] {
+                        Usuario,
+                        Password,
+                        UUID});
+            return ((string[])(results[0]));
+        }
+        
+        public void ConfirmarRecepcionAsync(string Usuario, string Password, string UUID) {
+            this.ConfirmarRecepcionAsync(Usuario, Password, UUID, null);
+        }
+        
+        public void ConfirmarRecepcionAsync(string Usuario, string Password, string UUID, object userState) {
+            if ((this.ConfirmarRecepcionOperationCompleted == null)) {
+                this.ConfirmarRecepcionOperationCompleted = new System.Threading.SendOrPostCallback(this.OnConfirmarRecepcionOperationCompleted);
+            }
+            this.InvokeAsync("ConfirmarRecepcion", new object[] {
+                        Usuario,
+                        Password,
+                        UUID}, this.ConfirmarRecepcionOperationCompleted, userState);
+        }
+        
+        private void OnConfirmarRecepcionOperationCompleted(object arg) {
+            if ((this.ConfirmarRecepcionCompleted != null)) {
+                System.Web.Services.Protocols.InvokeCompletedEventArgs invokeArgs = ((System.Web.Services.Protocols.InvokeCompletedEventArgs)(arg));
+                this.ConfirmarRecepcionCompleted(this, new ConfirmarRecepcionCompletedEventArgs(invokeArgs.Results, invokeArgs.Error, invokeArgs.Cancelled, invokeArgs.UserState));
+            }
+        }
+        
+        [System.Web.Services.Protocols.SoapDocumentMethodAttribute("https://www.calreto.com/WS-FI/ObtenerXML", RequestNamespace="https://www.calreto.com/WS-FI", ResponseNamespace="https://www.calreto.com/WS-FI", Use=System.Web.Services.Description.SoapBindingUse.Literal, ParameterStyle=System.Web.Services.Protocols.SoapParameterStyle.Wrapped)]
+        public string[] ObtenerXML(string Usuario, string Password, string UUID, string RFCEmisor) {
+            object[] results = this.Invoke("ObtenerXML", new object[] {
+                        Usuario,
+                        Password,
+                        UUID,
+                        RFCEmisor});
+            return ((string[])(results[0]));
+        }
+        
+        public void ObtenerXMLAsync(string Usuario, string Password, string UUID, string RFCEmisor) {
+            this.ObtenerXMLAsync(Usuario, Password, UUID, RFCEmisor, null);
+        }
+        
+        public void ObtenerXMLAsync(string Usuario, string Password, string UUID, string RFCEmisor, object userState) {
+            if ((this.ObtenerXMLOperationCompleted == null)) {
+                this.ObtenerXMLOperationCompleted = new System.Threading.SendOrPostCallback(this.OnObtenerXMLOperationCompleted);
+            }
+            this.InvokeAsync("ObtenerXML", new object[] {
+                        Usuario,
+                        Password,
+                        UUID,
+                        RFCEmisor}, this.ObtenerXMLOperationCompleted, userState);
+        }
+        
+        private void OnObtenerXMLOperationCompleted(object arg) {
+            if ((this.ObtenerXMLCompleted != null)) {
+                System.Web.Services.Protocols.InvokeCompletedEventArgs invokeArgs = ((System.Web.Services.Protocols.InvokeCompletedEventArgs)(arg));
+                this.ObtenerXMLCompleted(this, new ObtenerXMLCompletedEventArgs(invokeArgs.Results, invokeArgs.Error, invokeArgs.Cancelled, invokeArgs.UserState));
+            }
+        }
+        
+        [System.Web.Services.Protocols.SoapDocumentMethodAttribute("https://www.calreto.com/WS-FI/ObtenerAcuseEnvio", RequestNamespace="https://www.calreto.com/WS-FI", ResponseNamespace="https://www.calreto.com/WS-FI", Use=System.Web.Services.Description.SoapBindingUse.Literal, ParameterStyle=System.Web.Services.Protocols.SoapParameterStyle.Wrapped)]
+        public string[] ObtenerAcuseEnvio(string Usuario, string Password, string UUID, string RFCEmisor) {
+            object[] results = this.Invoke("ObtenerAcuseEnvio", new object[] {
+                        Usuario,
+                        Password,
+                        UUID,
+                        RFCEmisor});
+            return ((string[])(results[0]));
+        }
+        
+        public void ObtenerAcuseEnvioAsync(string Usuario, string Password, string UUID, string RFCEmisor) {
+            this.ObtenerAcuseEnvioAsync(Usuario, Password, UUID, RFCEmisor, null);
+        }
+        
+        public void ObtenerAcuseEnvioAsync(string Usuario, string Password, string UUID, string RFCEmisor, object userState) {
+            if ((this.ObtenerAcuseEnvioOperationCompleted == null)) {
+                this.ObtenerAcuseEnvioOperationCompleted = new System.Threading.SendOrPostCallback(this.OnObtenerAcuseEnvioOperationCompleted);
+            }
+            this.InvokeAsync("ObtenerAcuseEnvio", new object[] {
+                        Usuario,
+                        Password,
+                        UUID,
+                        RFCEmisor}, this.ObtenerAcuseEnvioOperationCompleted, userState);
+        }
+        
+        private void OnObtenerAcuseEnvioOperationCompleted(object arg) {
+            if ((this.ObtenerAcuseEnvioCompleted != null)) {
+                System.Web.Services.Protocols.InvokeCompletedEventArgs invokeArgs = ((System.Web.Services.Protocols.InvokeCompletedEventArgs)(arg));
+                this.ObtenerAcuseEnvioCompleted(this, new ObtenerAcuseEnvioCompletedEventArgs(invokeArgs.Results, invokeArgs.Error, invokeArgs.Cancelled, invokeArgs.UserState));
+            }
+        }
+        
+        [System.Web.Services.Protocols.SoapDocumentMethodAttribute("https://www.calreto.com/WS-FI/ObtenerAcuseCancelacion", RequestNamespace="https://www.calreto.com/WS-FI", ResponseNamespace="https://www.calreto.com/WS-FI", Use=System.Web.Services.Description.SoapBindingUse.Literal, ParameterStyle=System.Web.Services.Protocols.SoapParameterStyle.Wrapped)]
+        public string[] ObtenerAcuseCancelacion(string Usuario, string Password, string UUID, string RFCEmisor) {
+            object[] results = this.Invoke("ObtenerAcuseCancelacion", new object[] {
+                        Usuario,
+                        Password,
+                        UUID,
+                        RFCEmisor});
+            return ((string[])(results[0]));
+        }
+        
+        public void ObtenerAcuseCancelacionAsync(string Usuario, string Password, string UUID, string RFCEmisor) {
+            this.ObtenerAcuseCancelacionAsync(Usuario, Password, UUID, RFCEmisor, null);
+        }
+        
+        public void ObtenerAcuseCancelacionAsync(string Usuario, string Password, string UUID, string RFCEmisor, object userState) {
+            if ((this.ObtenerAcuseCancelacionOperationCompleted == null)) {
+                this.ObtenerAcuseCancelacionOperationCompleted = new System.Threading.SendOrPostCallback(this.OnObtenerAcuseCancelacionOperationCompleted);
+            }
+            this.InvokeAsync("ObtenerAcuseCancelacion", new object[] {
+                        Usuario,
+                        Password,
+                        UUID,
+                        RFCEmisor}, this.ObtenerAcuseCancelacionOperationCompleted, userState);
+        }
+        
+        private void OnObtenerAcuseCancelacionOperationCompleted(object arg) {
+            if ((this.ObtenerAcuseCancelacionCompleted != null)) {
+                System.Web.Services.Protocols.InvokeCompletedEventArgs invokeArgs = ((System.Web.Services.Protocols.InvokeCompletedEventArgs)(arg));
+                this.ObtenerAcuseCancelacionCompleted(this, new ObtenerAcuseCancelacionCompletedEventArgs(invokeArgs.Results, invokeArgs.Error, invokeArgs.Cancelled, invokeArgs.UserState));
+            }
+        }
+        
+        [System.Web.Services.Protocols.SoapDocumentMethodAttribute("https://www.calreto.com/WS-FI/CambiarPassword", RequestNamespace="https://www.calreto.com/WS-FI", ResponseNamespace="https://www.calreto.com/WS-FI", Use=System.Web.Services.Description.SoapBindingUse.Literal, ParameterStyle=System.Web.Services.Protocols.SoapParameterStyle.Wrapped)]
+        public string[] CambiarPassword(string Usuario, string passwordActual, string passwordNuevo) {
+            object[] results = this.Invoke("CambiarPassword", new object[] {
+                        Usuario,
+                        passwordActual,
+                        passwordNuevo});
+            return ((string[])(results[0]));
+        }
+        
+        public void CambiarPasswordAsync(string Usuario, string passwordActual, string passwordNuevo) {
+            this.CambiarPasswordAsync(Usuario, passwordActual, passwordNuevo, null);
+        }
+        
+        public void CambiarPasswordAsync(string Usuario, string passwordActual, string passwordNuevo, object userState) {
+            if ((this.CambiarPasswordOperationCompleted == null)) {
+                this.CambiarPasswordOperationCompleted = new System.Threading.SendOrPostCallback(this.OnCambiarPasswordOperationCompleted);
+            }
+            this.InvokeAsync("CambiarPassword", new object[] {
+                        Usuario,
+                        passwordActual,
+                        passwordNuevo}, this.CambiarPasswordOperationCompleted, userState);
+        }
+        
+        private void OnCambiarPasswordOperationCompleted(object arg) {
+            if ((this.CambiarPasswordCompleted != null)) {
+                System.Web.Services.Protocols.InvokeCompletedEventArgs invokeArgs = ((System.Web.Services.Protocols.InvokeCompletedEventArgs)(arg));
+                this.CambiarPasswordCompleted(this, new CambiarPasswordCompletedEventArgs(invokeArgs.Results, invokeArgs.Error, invokeArgs.Cancelled, invokeArgs.UserState));
+            }
+        }
+        
+        [System.Web.Services.Protocols.SoapDocumentMethodAttribute("https://www.calreto.com/WS-FI/ConsultarComplementoTimbre", RequestNamespace="https://www.calreto.com/WS-FI", ResponseNamespace="https://www.calreto.com/WS-FI", Use=System.Web.Services.Description.SoapBindingUse.Literal, ParameterStyle=System.Web.Services.Protocols.SoapParameterStyle.Wrapped)]
+        public string[] ConsultarComplementoTimbre(string Usuario, string Password, string UUID) {
+            object[] results = this.Invoke("ConsultarComplementoTimbre", new object[] {
+                        Usuario,
+                        Password,
+                        UUID});
+            return ((string[])(results[0]));
+        }
+        
+        public void ConsultarComplementoTimbreAsync(string Usuario, string Password, string UUID) {
+            this.ConsultarComplementoTimbreAsync(Usuario, Password, UUID, null);
+        }
+        
+        public void ConsultarComplementoTimbreAsync(string Usuario, string Password, string UUID, object userState) {
+            if ((this.ConsultarComplementoTimbreOperationCompleted == null)) {
+                this.ConsultarComplementoTimbreOperationCompleted = new System.Threading.SendOrPostCallback(this.OnConsultarComplementoTimbreOperationCompleted);
+            }
+            this.InvokeAsync("ConsultarComplementoTimbre", new object[] {
+                        Usuario,
+                        Password,
+                        UUID}, this.ConsultarComplementoTimbreOperationCompleted, userState);
+        }
+        
+        private void OnConsultarComplementoTimbreOperationCompleted(object arg) {
+            if ((this.ConsultarComplementoTimbreCompleted != null)) {
+                System.Web.Services.Protocols.InvokeCompletedEventArgs invokeArgs = ((System.Web.Services.Protocols.InvokeCompletedEventArgs)(arg));
+                this.ConsultarComplementoTimbreCompleted(this, new ConsultarComplementoTimbreCompletedEventArgs(invokeArgs.Results, invokeArgs.Error, invokeArgs.Cancelled, invokeArgs.UserState));
+            }
+        }
+        
+        [System.Web.Services.Protocols.SoapDocumentMethodAttribute("https://www.calreto.com/WS-FI/ConsultarTimbrePorReferencia", RequestNamespace="https://www.calreto.com/WS-FI", ResponseNamespace="https://www.calreto.com/WS-FI", Use=System.Web.Services.Description.SoapBindingUse.Literal, ParameterStyle=System.Web.Services.Protocols.SoapParameterStyle.Wrapped)]
+        public string[] ConsultarTimbrePorReferencia(string Usuario, string Password, string RFCEmisor, string Referencia) {
+            object[] results = this.Invoke("ConsultarTimbrePorReferencia", new object[] {
+                        Usuario,
+                        Password,
+                        RFCEmisor,
+                        Referencia});
+            return ((string[])(results[0]));
+        }
+        
+        public void ConsultarTimbrePorReferenciaAsync(string Usuario, string Password, string RFCEmisor, string Referencia) {
+            this.ConsultarTimbrePorReferenciaAsync(Usuario, Password, RFCEmisor, Referencia, null);
+        }
+        
+        public void ConsultarTimbrePorReferenciaAsync(string Usuario, string Password, string RFCEmisor, string Referencia, object userState) {
+            if ((this.ConsultarTimbrePorReferenciaOperationCompleted == null)) {
+                this.ConsultarTimbrePorReferenciaOperationCompleted = new System.Threading.SendOrPostCallback(this.OnConsultarTimbrePorReferenciaOperationCompleted);
+            }
+            this.InvokeAsync("ConsultarTimbrePorReferencia", new object[] {
+                        Usuario,
+                        Password,
+                        RFCEmisor,
+                        Referencia}, this.ConsultarTimbrePorReferenciaOperationCompleted, userState);
+        }
+        
+        private void OnConsultarTimbrePorReferenciaOperationCompleted(object arg) {
+            if ((this.ConsultarTimbrePorReferenciaCompleted != null)) {
+                System.Web.Services.Protocols.InvokeCompletedEventArgs invokeArgs = ((System.Web.Services.Protocols.InvokeCompletedEventArgs)(arg));
+                this.ConsultarTimbrePorReferenciaCompleted(this, new ConsultarTimbrePorReferenciaCompletedEventArgs(invokeArgs.Results, invokeArgs.Error, invokeArgs.Cancelled, invokeArgs.UserState));
+            }
+        }
+        
+        [System.Web.Services.Protocols.SoapDocumentMethodAttribute("https://www.calreto.com/WS-FI/ConsultarEstadoComprobante", RequestNamespace="https://www.calreto.com/WS-FI", ResponseNamespace="https://www.calreto.com/WS-FI", Use=System.Web.Services.Description.SoapBindingUse.Literal, ParameterStyle=System.Web.Services.Protocols.SoapParameterStyle.Wrapped)]
+        public string[] ConsultarEstadoComprobante(string Usuario, string Password, string UUID) {
+            object[] results = this.Invoke("ConsultarEstadoComprobante", new object[] {
+                        Usuario,
+                        Password,
+                        UUID});
+            return ((string[])(results[0]));
+        }
+        
+        public void ConsultarEstadoComprobanteAsync(string Usuario, string Password, string UUID) {
+            this.ConsultarEstadoComprobanteAsync(Usuario, Password, UUID, null);
+        }
+        
+        public void ConsultarEstadoComprobanteAsync(string Usuario, string Password, string UUID, object userState) {
+            if ((this.ConsultarEstadoComprobanteOperationCompleted == null)) {
+                this.ConsultarEstadoComprobanteOperationCompleted = new System.Threading.SendOrPostCallback(this.OnConsultarEstadoComprobanteOperationCompleted);
+            }
+            this.InvokeAsync("ConsultarEstadoComprobante", new object[] {
+                        Usuario,
+                        Password,
+                        UUID}, this.ConsultarEstadoComprobanteOperationCompleted, userState);
+        }
+        
+        private void OnConsultarEstadoComprobanteOperationCompleted(object arg) {
+            if ((this.ConsultarEstadoComprobanteCompleted != null)) {
+                System.Web.Services.Protocols.InvokeCompletedEventArgs invokeArgs = ((System.Web.Services.Protocols.InvokeCompletedEventArgs)(arg));
+                this.ConsultarEstadoComprobanteCompleted(this, new ConsultarEstadoComprobanteCompletedEventArgs(invokeArgs.Results, invokeArgs.Error, invokeArgs.Cancelled, invokeArgs.UserState));
+            }
+        }
+        
+        [System.Web.Services.Protocols.SoapDocumentMethodAttribute("https://www.calreto.com/WS-FI/ConsultarCreditos", RequestNamespace="https://www.calreto.com/WS-FI", ResponseNamespace="https://www.calreto.com/WS-FI", Use=System.Web.Services.Description.SoapBindingUse.Literal, ParameterStyle=System.Web.Services.Protocols.SoapParameterStyle.Wrapped)]
+        public string[] ConsultarCreditos(string Usuario, string Password) {
+            object[] results = this.Invoke("ConsultarCreditos", new object[] {
+                        Usuario,
+                        Password});
+            return ((string[])(results[0]));
+        }
+        
+        public void ConsultarCreditosAsync(string Usuario, string Password) {
+            this.ConsultarCreditosAsync(Usuario, Password, null);
+        }
+        
+        public void ConsultarCreditosAsync(string Usuario, string Password, object userState) {
+            if ((this.ConsultarCreditosOperationCompleted == null)) {
+                this.ConsultarCreditosOperationCompleted = new System.Threading.SendOrPostCallback(this.OnConsultarCreditosOperationCompleted);
+            }
+            this.InvokeAsync("ConsultarCreditos", new object[] {
+                        Usuario,
+                        Password}, this.ConsultarCreditosOperationCompleted, userState);
+        }
+        
+        private void OnConsultarCreditosOperationCompleted(object arg) {
+            if ((this.ConsultarCreditosCompleted != null)) {
+                System.Web.Services.Protocols.InvokeCompletedEventArgs invokeArgs = ((System.Web.Services.Protocols.InvokeCompletedEventArgs)(arg));
+                this.ConsultarCreditosCompleted(this, new ConsultarCreditosCompletedEventArgs(invokeArgs.Results, invokeArgs.Error, invokeArgs.Cancelled, invokeArgs.UserState));
+            }
+        }
+        
+        public new void CancelAsync(object userState) {
+            base.CancelAsync(userState);
+        }
+        
+        private bool IsLocalFileSystemWebService(string url) {
+            if (((url == null) 
+                        || (url == string.Empty))) {
+                return false;
+            }
+            System.Uri wsUri = new System.Uri(url);
+            if (((wsUri.Port >= 1024) 
+                        && (string.Compare(wsUri.Host, "localHost", System.StringComparison.OrdinalIgnoreCase) == 0))) {
+                return true;
+            }
+            return false;
+        }
+    }
+}
