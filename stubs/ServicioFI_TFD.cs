@@ -73,11 +73,7 @@ namespace TimbradoDisponible.Stubs {
                 XmlElement operacion = (XmlElement)peticion.GetElementsByTagName("Body", NamespaceSoap)[0].FirstChild;
                 Dictionary<string, XmlElement> parametros = operacion.ChildNodes.OfType<XmlElement>().ToDictionary(e => e.LocalName, StringComparer.OrdinalIgnoreCase);
                 Func<string, string> p = nombre => parametros.ContainsKey(nombre) ? parametros[nombre].InnerText : null;
-                string[] respuesta;
-                lock (this.registros) {
-                    respuesta = this.Atender(operacion.LocalName, p, parametros);
-                }
-                this.Responder(contexto.Response, operacion.LocalName, respuesta);
+                this.Responder(contexto.Response, operacion.LocalName, this.Atender(operacion.LocalName, p, parametros));
             }
         }
         
